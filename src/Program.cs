@@ -47,13 +47,13 @@ namespace FSMainFolder
                     string output = "";
                     string additionalPermissions = "";
 
+                    Regex rgx = new Regex("[^a-zA-Z0-9 -]");
+                    folderName = rgx.Replace(folderName, "");
+                    folderName = folderName.Replace(" ", "");
+                    folderName = folderName.ToUpper();
+
                     if (createChangeGroup.Trim().ToLower() == "true" || createChangeGroup.Trim().ToLower() == "yes")
                     {
-                        Regex rgx = new Regex("[^a-zA-Z0-9 -]");
-                        folderName = rgx.Replace(folderName, "");
-                        folderName = folderName.Replace(" ", "");
-                        folderName = folderName.ToUpper();
-
                         //Change Group
                         string groupNameToCreate = $"{groupPrefix}{folderName}{groupChangeSuffix}";
                         string newGroup = "";
@@ -121,7 +121,7 @@ namespace FSMainFolder
                             //Enable SYSTEM Full Control
                             //Prevent Root from being deleted
 
-                            if (Helpers.RunCommand($"{setACLPath}\\SetACL.exe", $"-on \"{folderLocation}\" -ot file -actn setprot -op \"dacl:p_nc;sacl:p_nc\" -actn ace -ace \"n:S-1-5-32-544;p:full\" -ace \"n:S-1-5-18;p:full\" -ace \"n:S-1-1-0;p:delete;m:deny;i:np\" {additionalPermissions}") == 0)
+                            if (Helpers.RunCommand(Path.Combine(setACLPath, "SetACL.exe"), $"-on \"{folderLocation}\" -ot file -actn setprot -op \"dacl:p_nc;sacl:p_nc\" -actn ace -ace \"n:S-1-5-32-544;p:full\" -ace \"n:S-1-5-18;p:full\" -ace \"n:S-1-1-0;p:delete;m:deny;i:np\" {additionalPermissions}") == 0)
                             {
                                 Console.WriteLine("Successfully set permissions");
                             }
@@ -133,7 +133,7 @@ namespace FSMainFolder
                         else
                         {
                             //Prevent Root from being deleted
-                            if (Helpers.RunCommand($"{setACLPath}\\SetACL.exe", $"-on \"{folderLocation}\" -ot file -actn ace -ace \"n:S-1-1-0;p:delete;m:deny;i:np\" {additionalPermissions}") == 0)
+                            if (Helpers.RunCommand(Path.Combine(setACLPath, "SetACL.exe"), $"-on \"{folderLocation}\" -ot file -actn ace -ace \"n:S-1-1-0;p:delete;m:deny;i:np\" {additionalPermissions}") == 0)
                             {
                                 Console.WriteLine("Successfully set permissions");
                             }
