@@ -51,9 +51,10 @@ namespace FSMainFolder
                 process.Start();
 
                 process.WaitForExit();
+                bool registered = process.ExitCode == 0;
                 process.Close();
 
-                return true;
+                return registered;
             }
             catch
             {
@@ -81,6 +82,7 @@ namespace FSMainFolder
                     true;
                 process.Start();
 
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 exitCode = process.ExitCode;
 
