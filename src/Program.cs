@@ -112,7 +112,7 @@ namespace FSMainFolder
                     {
                         Directory.CreateDirectory(folderLocation);
                         Console.WriteLine($"Folder \"{folderLocation}\" created successfully");
-                        SetCustomFolerIcon(folderLocation, "45");
+                        SetCustomFolderIcon(folderLocation, "45");
 
                         if (rootOwners.Trim().ToLower() == "true" || rootOwners.Trim().ToLower() == "yes")
                         {
@@ -156,7 +156,7 @@ namespace FSMainFolder
             }
         }
 
-        private static void SetCustomFolerIcon(string folderPath, string iconIndex)
+        private static void SetCustomFolderIcon(string folderPath, string iconIndex)
         {
             try
             {
